@@ -5,7 +5,7 @@ namespace Agilent.VisaIO
 {
     /// <summary>
     /// VISA Discover.
-    /// The DiscoverVISA object attaches to a Resource Manager, searches for instruments on the I/O bus,
+    /// The visaDiscover object attaches to a Resource Manager, searches for instruments on the I/O bus,
     /// and records information for the instruments found in an array.
     /// </summary>
     public class visaDiscover : IDisposable {
@@ -21,7 +21,7 @@ namespace Agilent.VisaIO
             visaStringList = new string[1];
         }
         /// <summary>
-        /// Search Pattern. .e.g. "TCPIP?*INSTR", "GPIB?*INSTR", USB?*INSTR".
+        /// Search Pattern, e.g. "TCPIP?*INSTR", "GPIB?*INSTR", "USB?*INSTR".
         /// </summary>
         public string SearchPattern{
             get{

@@ -5,7 +5,7 @@ namespace Agilent.VisaIO
 {
     /// <summary>
     /// VISA Simple Input Output
-    /// The SimpleVISA object opens a communications session, reads and sends data to it, and then closes the session.
+    /// The visaSimpleIO object opens a communications session, reads and sends data to it, and then closes the session.
     /// </summary>
     public class visaSimpleIO : IDisposable{
         int resourceManager = 0;
@@ -37,7 +37,7 @@ namespace Agilent.VisaIO
      * <returns>
      * Result (Boolean): TRUE if successful and FALSE otherwise.
      * </returns>
-     * <example>MySimpleVISA.Open("VISA address");</example>
+     * <example>MySimpleVISA.open("VISA address");</example>
      */
         public bool open(string visaAddress){
             if(!init()){
