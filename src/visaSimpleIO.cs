@@ -80,13 +80,13 @@ namespace Agilent.VisaIO
                 throw new ArgumentException("Instrument not open");
             }
             int pStat;
-            int value = 1000;
+            int count = 1000;
 
             pStat = visa32.viPrintf(session, command);
             if(pStat<0)
                 throw new Exception("Failed to query Instrument " + errorMessage(pStat));
-            StringBuilder msg = new StringBuilder(value);
-            pStat = visa32.viScanf(session, "%#t", ref value, msg);
+            StringBuilder msg = new StringBuilder(count);
+            pStat = visa32.viScanf(session, "%#t", ref count, msg);
             if(pStat<0)
                 throw new Exception("Failed to query Instrument" + errorMessage(pStat));
             return msg.ToString();
